@@ -1,0 +1,14 @@
+using System.ComponentModel;
+using System.Configuration.Install;
+using System.ServiceProcess;
+namespace ws_whatsapp
+{
+    [RunInstaller(true)]
+    public partial class ProjectInstaller : System.Configuration.Install.Installer
+    {
+        public ProjectInstaller()
+        {
+            InitializeComponent();
+        }
+    }
+}
