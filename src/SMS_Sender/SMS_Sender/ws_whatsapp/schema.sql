@@ -1,0 +1,57 @@
+-- Tables and procedure that ws_whatsapp reads and writes (MariaDB / MySQL).
+
+CREATE TABLE IF NOT EXISTS sms_whatsapp (
+  SMS_ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  MOBILE_NO VARCHAR(20),
+  SMS_TEXT VARCHAR(1000),
+  LabNo VARCHAR(50),
+  IsSend INT NOT NULL DEFAULT 0,
+  EntDate DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  dtSent DATETIME NULL,
+  remark VARCHAR(200)
+);
+
+CREATE TABLE IF NOT EXISTS sms_whatsapp_setup (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  APILink VARCHAR(1000),
+  ReportLink VARCHAR(1000),
+  PDFLink VARCHAR(1000),
+  UserName VARCHAR(100),
+  UserPassword VARCHAR(100),
+  prefix VARCHAR(20),
+  IsActive INT NOT NULL DEFAULT 1
+);
+
+CREATE TABLE IF NOT EXISTS patient_master (
+  Patient_ID VARCHAR(50) NOT NULL PRIMARY KEY,
+  Title VARCHAR(20),
+  PName VARCHAR(200)
+);
+
+CREATE TABLE IF NOT EXISTS f_ledgertransaction (
+  LedgerTransactionNo VARCHAR(50) NOT NULL PRIMARY KEY,
+  Patient_ID VARCHAR(50)
+);
+
+CREATE TABLE IF NOT EXISTS f_login (
+  username VARCHAR(100) NOT NULL,
+  PASSWORD VARCHAR(100),
+  RoleId VARCHAR(10),
+  active INT NOT NULL DEFAULT 1
+);
+
+CREATE TABLE IF NOT EXISTS patient_labinvestigation_opd (
+  LedgerTransactionNo VARCHAR(50) NOT NULL,
+  Test_ID VARCHAR(50) NOT NULL,
+  Approved INT NOT NULL DEFAULT 0
+);
+
+DROP PROCEDURE IF EXISTS Get_WhatsApp_TestId;
+DELIMITER //
+CREATE PROCEDURE Get_WhatsApp_TestId(IN pLabNo VARCHAR(50))
+BEGIN
+  SELECT GROUP_CONCAT(Test_ID) Test_ID FROM patient_labinvestigation_opd
+  WHERE LedgerTransactionNo = pLabNo AND Approved = 1
+  GROUP BY LedgerTransactionNo;
+END //
+DELIMITER ;
