@@ -1,6 +1,7 @@
 #!/usr/bin/env python3
 # Stand-in for the two web servers that ws_whatsapp calls, for runs and tests on this machine:
-#  - the LIS report page behind sms_whatsapp_setup.ReportLink: GET /report?TestID=1,2 answers a small PDF naming the tests;
+#  - the LIS report page behind sms_whatsapp_setup.ReportLink: GET /report?TestID=1,2 answers a small PDF naming the tests
+#    (sent chunked, with no length, where chunked=1 is asked);
 #  - the WhatsApp API behind sms_whatsapp_setup.APILink: GET /api/send?user=&pass=&mobile=&text=&link=&name=
 #    checks the account, a 10-digit mobile, a text and a report link, appends the message to the outbox file
 #    and answers its id; it answers -1 where any of them is missing or wrong.
@@ -37,12 +38,14 @@ def make_pdf(text):
 
 
 class Handler(BaseHTTPRequestHandler):
-    def answer(self, status, body, ctype="text/plain"):
+    protocol_version = "HTTP/1.1"
+
+    def answer(self, status, body, ctype="text/plain", chunked=False):
         self.send_response(status)
         self.send_header("Content-Type", ctype)
-        self.send_header("Content-Length", str(len(body)))
+        self.send_header(*(("Transfer-Encoding", "chunked") if chunked else ("Content-Length", str(len(body)))))
         self.end_headers()
-        self.wfile.write(body)
+        self.wfile.write(b"%x\r\n%s\r\n0\r\n\r\n" % (len(body), body) if chunked else body)
 
     def do_GET(self):
         url = urlsplit(self.path)
@@ -51,7 +54,7 @@ class Handler(BaseHTTPRequestHandler):
             tests = [t for t in re.split(r"[,\s]+", q.get("TestID", "")) if t]
             if not tests:
                 return self.answer(400, b"no test id")
-            return self.answer(200, make_pdf("Lab report, tests " + ", ".join(tests)), "application/pdf")
+            return self.answer(200, make_pdf("Lab report, tests " + ", ".join(tests)), "application/pdf", "chunked" in q)
         if url.path == "/api/send":
             ok = (q.get("user") == USER and q.get("pass") == PASSWORD and re.fullmatch(r"\d{10}", q.get("mobile", ""))
                   and q.get("text") and q.get("link"))

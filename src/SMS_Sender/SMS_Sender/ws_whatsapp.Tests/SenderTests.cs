@@ -58,11 +58,23 @@ public class SenderTests
     }
 
     [Fact]
-    public void SetupRowFaultsMarkTheRow()
+    public void SetupRowAndServerRepliesMarkTheRow()
     {
-        DataRow setup = Util.getDT("SELECT ReportLink, PDFLink FROM sms_whatsapp_setup WHERE IsActive=1").Rows[0];
+        DataRow setup = Util.getDT("SELECT APILink, ReportLink, PDFLink FROM sms_whatsapp_setup WHERE IsActive=1").Rows[0];
         try
         {
+            Util.exeQuery("UPDATE sms_whatsapp_setup SET ReportLink='http://127.0.0.1:8089/report?chunked=1~TestID=TEST_ID' WHERE IsActive=1");
+            int chunkedReport = Db.Pending("9876543210", "Your report is ready", "LAB1");
+            new SMSSender().sendSMS();
+            Assert.Equal("1 Success", Db.Status(chunkedReport));
+            byte[] report = new WebClient().DownloadData("http://127.0.0.1:8089/report?TestID=11,12");
+            Assert.Equal(report, File.ReadAllBytes(Path.Combine(Util.getApp("SavingPath"), "LAB1_LIS.pdf")));
+
+            Util.exeQuery("UPDATE sms_whatsapp_setup SET APILink=REPLACE(APILink, '/api/send', '/api/missing') WHERE IsActive=1");
+            int apiErrorPage = Db.Pending("9876543210", "Your report is ready", "LAB1");
+            new SMSSender().sendSMS();
+            Assert.Equal("-5 Error in API Response", Db.Status(apiErrorPage));
+
             Util.exeQuery("UPDATE sms_whatsapp_setup SET PDFLink='http://127.0.0.1:8089/reports/' WHERE IsActive=1");
             int noPdfLink = Db.Pending("9876543210", "Your report is ready", "LAB1");
             new SMSSender().sendSMS();
@@ -75,7 +87,7 @@ public class SenderTests
         }
         finally
         {
-            Util.exeQuery("UPDATE sms_whatsapp_setup SET ReportLink='" + setup["ReportLink"] + "', PDFLink='" + setup["PDFLink"] + "' WHERE IsActive=1");
+            Util.exeQuery("UPDATE sms_whatsapp_setup SET APILink='" + setup["APILink"] + "', ReportLink='" + setup["ReportLink"] + "', PDFLink='" + setup["PDFLink"] + "' WHERE IsActive=1");
         }
     }
 
@@ -103,11 +115,16 @@ public class SenderTests
     }
 
     [Fact]
-    public void ExecuteDMLCommitsOnlyWhenRowsChange()
+    public void TransactionHelpersHandleNoRows()
     {
         int id = Db.Pending("9876543210", "Your report is ready", "LAB1");
         Assert.True(Util.ExecuteDML("UPDATE sms_whatsapp SET remark='checked' WHERE SMS_ID=" + id));
         Assert.Equal("0 checked", Db.Status(id));
         Assert.False(Util.ExecuteDML("UPDATE sms_whatsapp SET remark='none' WHERE SMS_ID=-1"));
+        using (MySql.Data.MySqlClient.MySqlConnection con = Util.GetMySqlCon())
+        {
+            con.Open();
+            Assert.Equal("", Util.exeScalarTnx(con.BeginTransaction(), "SELECT remark FROM sms_whatsapp WHERE SMS_ID=-1"));
+        }
     }
 }

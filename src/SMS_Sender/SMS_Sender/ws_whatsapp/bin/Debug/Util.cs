@@ -181,7 +181,7 @@ public static class Util
         objCmd.Connection = tnx.Connection;
         objCmd.Transaction = tnx;
         objCmd.CommandType = CommandType.Text;
-        return objCmd.ExecuteScalar().ToString();
+        return Convert.ToString(objCmd.ExecuteScalar());
     }
 
     public static int GetInt(object obj)

@@ -82,7 +82,14 @@ public class SMSSender
         using (BinaryReader br = new BinaryReader(stream))
         {
             int len = (int)(response.ContentLength);
-            buf = br.ReadBytes(len);
+            if (len < 0)
+            {
+                MemoryStream ms = new MemoryStream();
+                stream.CopyTo(ms);
+                buf = ms.ToArray();
+            }
+            else
+                buf = br.ReadBytes(len);
             br.Close();
         }
         stream.Close();
@@ -288,7 +295,7 @@ public class SMSSender
         try
         {
             var client = new RestClient(Path);
-            client.Timeout = -1;
+            client.Timeout = 100000;
             var request = new RestRequest(Method.GET);
             response = client.Execute(request);
 
@@ -298,7 +305,7 @@ public class SMSSender
         {
             throw ex;
         }
-        return response.Content;
+        return response.IsSuccessful ? response.Content : "-1";
     }
 
     public void stop_App()
