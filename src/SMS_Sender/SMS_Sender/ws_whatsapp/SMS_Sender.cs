@@ -73,15 +73,13 @@ public class SMSSender
         Stream stream = null;
         byte[] buf;
 
-        var myProxy = new WebProxy();
-
         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
         HttpWebResponse response = (HttpWebResponse)req.GetResponse();
         stream = response.GetResponseStream();
 
         using (BinaryReader br = new BinaryReader(stream))
         {
-            int len = (int)(response.ContentLength);
+            int len = (int)response.ContentLength;
             if (len < 0)
             {
                 MemoryStream ms = new MemoryStream();
@@ -103,7 +101,7 @@ public class SMSSender
 
     public void load()
     {
-        timer1.Interval = (Convert.ToDouble(Util.GetInt(Util.getApp("SyncInterval"))));
+        timer1.Interval = Util.GetInt(Util.getApp("SyncInterval"));
         timer1.Elapsed += new ElapsedEventHandler(time_Elapsed);
         timer1.Enabled = true;
         timer1.Start();
@@ -117,7 +115,7 @@ public class SMSSender
         string fileName;
         try
         {
-            string path = Convert.ToString(Util.getApp("SavingPath")) + "/" + PdfName + ".pdf";
+            string path = Util.getApp("SavingPath") + "/" + PdfName + ".pdf";
             File.WriteAllBytes(path, Convert.FromBase64String(base64String));
             fileName = PdfName + ".pdf";
 

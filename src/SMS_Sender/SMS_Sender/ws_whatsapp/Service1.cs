@@ -20,7 +20,7 @@ namespace ws_whatsapp
                
                 ss.load();
                 dl.strPrefix = "Status";
-                dl.GeneralLog(Convert.ToString("Application Statred on " + DateTime.Now));
+                dl.GeneralLog("Application Statred on " + DateTime.Now);
             }
             catch (Exception er)
             {
@@ -35,7 +35,7 @@ namespace ws_whatsapp
         protected override void OnStop()
         {
             dl.strPrefix = "Status";
-            dl.GeneralLog(Convert.ToString("Application Stoped on" + DateTime.Now));
+            dl.GeneralLog("Application Stoped on" + DateTime.Now);
             ss.stop_App();
 
         }

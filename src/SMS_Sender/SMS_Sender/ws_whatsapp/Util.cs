@@ -268,7 +268,7 @@ public static class Util
         StringBuilder sb = new StringBuilder();
         for (int i = 0; i <= hexString.Length - 2; i += 2)
         {
-            sb.Append(Convert.ToString(Convert.ToChar(Int32.Parse(hexString.Substring(i, 2), System.Globalization.NumberStyles.HexNumber))));
+            sb.Append(Convert.ToChar(Int32.Parse(hexString.Substring(i, 2), NumberStyles.HexNumber)));
         }
         return sb.ToString();
     }
@@ -278,8 +278,7 @@ public static class Util
         string hex = "";
         foreach (char c in asciiString)
         {
-            int tmp = c;
-            hex += String.Format("{0:x2}", (uint)Convert.ToUInt32(tmp.ToString()));
+            hex += String.Format("{0:x2}", (int)c);
         }
         return hex.ToUpper();
     }
@@ -289,7 +288,7 @@ public static class Util
         s = s.Replace(" ", "");
         byte[] buffer = new byte[s.Length / 2];
         for (int i = 0; i < s.Length; i += 2)
-            buffer[i / 2] = (byte)Convert.ToByte(s.Substring(i, 2), 16);
+            buffer[i / 2] = Convert.ToByte(s.Substring(i, 2), 16);
         return buffer;
     }
 
